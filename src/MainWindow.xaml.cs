@@ -18,6 +18,7 @@ namespace WpfColdObservables
     {
         private Random RandomFunction = new Random();
         private CancellationTokenSource ctr = new CancellationTokenSource();
+        private IDisposable keySubscription;
 
         public MainWindow()
         {
@@ -26,17 +27,19 @@ namespace WpfColdObservables
             // Named threads let the console lines show where each stage runs.
             IScheduler Thread1 = new NewThreadScheduler(x => new Thread(x)
                                                                  {
-                                                                     Name = "Thread1"
+                                                                     Name = "Thread1",
+                                                                     IsBackground = true
                                                                  });
             IScheduler Thread2 = new NewThreadScheduler(x => new Thread(x)
                                                                  {
-                                                                     Name = "Thread2"
+                                                                     Name = "Thread2",
+                                                                     IsBackground = true
                                                                  });
 
             var key_observable =
                 Observable.FromEventPattern<KeyEventArgs>(this, "PreviewKeyDown");
             // Logs the thread that raised the key event.
-            key_observable.Select(x =>
+            keySubscription = key_observable.Select(x =>
                 {
                     Console.WriteLine("Current thread check: " + Thread.CurrentThread.Name);
                     return x;
