@@ -69,7 +69,8 @@ namespace WpfColdObservables
                     {
                         pgbProgress.Value++;
                         txtMain.Text += System.Environment.NewLine + args.Frequency.ToString();
-                    });
+                    },
+                    ex => txtMain.Text += System.Environment.NewLine + ex.Message);
         }
 
         public FreqValues DoTaskWork(double value)
