@@ -78,9 +78,13 @@ namespace WpfColdObservables
             FreqValues result = new FreqValues();
             result.Frequency = value;
 
-            // Waits between 1000 and 2999 ms, for example 1500 gives Value 1500.
-            double toWait = RandomFunction.Next(1000, 3000);
-            Thread.Sleep((int)toWait);
+            // Waits between 1000 and 2999 ms, for example 1500 gives Value 1500; Cancel ends the
+            // wait and the job. Random is not thread-safe, so the jobs take turns with it.
+            double toWait;
+            lock (RandomFunction)
+                toWait = RandomFunction.Next(1000, 3000);
+            ctr.Token.WaitHandle.WaitOne((int)toWait);
+            ctr.Token.ThrowIfCancellationRequested();
             result.Value = toWait;
             
             return result;
