@@ -3,7 +3,6 @@ using System.Reactive.Linq;
 
 namespace WpfColdObservables
 {
-    using System;
     using System.Windows.Threading;
 
     public static class RxExtensions
